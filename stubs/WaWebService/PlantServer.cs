@@ -184,37 +184,31 @@ namespace WaWebServiceStub
             ret.Result = new WAGetValResult();
             ret.Result.Total = names.Count;
             ret.Values = new List<WAGetValValue>();
-            lock (m_Projects)
+            foreach (string name in names)
             {
-                foreach (string name in names)
-                {
-                    PlantTag tag = proj.Tags.Find(t => t.Name == name && t.IsText == isText);
-                    if (tag == null)
-                        ret.Values.Add(new WAGetValValue(name, "", 1));
-                    else
-                        ret.Values.Add(new WAGetValValue(name, tag.Value, 0));
-                }
+                PlantTag tag = proj.Tags.Find(t => t.Name == name && t.IsText == isText);
+                if (tag == null)
+                    ret.Values.Add(new WAGetValValue(name, "", 1));
+                else
+                    ret.Values.Add(new WAGetValValue(name, tag.Value, 0));
             }
             return ret;
         }
 
         private bool Write(PlantProject proj, IList<TagValueParam> values, bool isText)
         {
-            lock (m_Projects)
+            List<PlantTag> tags = new List<PlantTag>();
+            foreach (TagValueParam value in values)
             {
-                List<PlantTag> tags = new List<PlantTag>();
-                foreach (TagValueParam value in values)
-                {
-                    PlantTag tag = proj.Tags.Find(t => t.Name == value.Name && t.IsText == isText);
-                    double number;
-                    if (tag == null || (!isText && !double.TryParse(Convert.ToString(value.Value, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out number)))
-                        return false;
-                    tags.Add(tag);
-                }
-                for (int i = 0; i < tags.Count; i++)
-                {
-                    tags[i].Value = Convert.ToString(values[i].Value, CultureInfo.InvariantCulture);
-                }
+                PlantTag tag = proj.Tags.Find(t => t.Name == value.Name && t.IsText == isText);
+                double number;
+                if (tag == null || (!isText && !double.TryParse(Convert.ToString(value.Value, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out number)))
+                    return false;
+                tags.Add(tag);
+            }
+            for (int i = 0; i < tags.Count; i++)
+            {
+                tags[i].Value = Convert.ToString(values[i].Value, CultureInfo.InvariantCulture);
             }
             return true;
         }
