@@ -49,6 +49,7 @@ namespace WAWebServiceInterface
                         break;
                     readAllCount += readCount;
                 }
+                resStream.Close();
                 ResponseText = Encoding.UTF8.GetString(byteArray, 0, readAllCount);
                 return true;
             }           
@@ -81,6 +82,7 @@ namespace WAWebServiceInterface
             }
             catch (WebException webEx)
             {
+                m_serverip = "";
                 m_ErrMsg = webEx.Message;
             }
             return false;
@@ -156,11 +158,11 @@ namespace WAWebServiceInterface
             request.ContentType = "application/json";
             request.Method = "POST";
             request.Headers["Authorization"] = m_Authorization;
-            System.IO.Stream stream = request.GetRequestStream();
-            stream.Write(buf, 0, buf.Length);
-            stream.Close();
             try
             {
+                System.IO.Stream stream = request.GetRequestStream();
+                stream.Write(buf, 0, buf.Length);
+                stream.Close();
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 string ResponseText;
                 if (GetResponseText(response, out ResponseText))
@@ -214,11 +216,11 @@ namespace WAWebServiceInterface
             request.ContentType = "text/xml";
             request.Method = "POST";
             request.Headers["Authorization"] = m_Authorization;
-            System.IO.Stream stream = request.GetRequestStream();
-            stream.Write(buf, 0, buf.Length);
-            stream.Close();
             try
             {
+                System.IO.Stream stream = request.GetRequestStream();
+                stream.Write(buf, 0, buf.Length);
+                stream.Close();
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 string ResponseText;
                 if (GetResponseText(response, out ResponseText))
@@ -297,11 +299,11 @@ namespace WAWebServiceInterface
             request.ContentType = "application/json";
             request.Method = "POST";
             request.Headers["Authorization"] = m_Authorization;
-            System.IO.Stream stream = request.GetRequestStream();
-            stream.Write(buf, 0, buf.Length);
-            stream.Close();
             try
             {
+                System.IO.Stream stream = request.GetRequestStream();
+                stream.Write(buf, 0, buf.Length);
+                stream.Close();
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 string ResponseText;
                 if (GetResponseText(response, out ResponseText))
@@ -360,12 +362,12 @@ namespace WAWebServiceInterface
             request.ContentType = "application/json";
             request.Method = "POST";
             request.Headers["Authorization"] = m_Authorization;
-            System.IO.Stream stream = request.GetRequestStream();
-            stream.Write(buf, 0, buf.Length);
-            stream.Close();
 
             try
             {
+                System.IO.Stream stream = request.GetRequestStream();
+                stream.Write(buf, 0, buf.Length);
+                stream.Close();
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 string ResponseText;
                 if (GetResponseText(response, out ResponseText))
@@ -415,11 +417,11 @@ namespace WAWebServiceInterface
             request.ContentType = "application/json";
             request.Method = "POST";
             request.Headers["Authorization"] = m_Authorization;
-            System.IO.Stream stream = request.GetRequestStream();
-            stream.Write(buf, 0, buf.Length);
-            stream.Close();
             try
             {
+                System.IO.Stream stream = request.GetRequestStream();
+                stream.Write(buf, 0, buf.Length);
+                stream.Close();
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 string ResponseText;
                 if (GetResponseText(response, out ResponseText))
@@ -479,12 +481,12 @@ namespace WAWebServiceInterface
             request.ContentType = "application/json";
             request.Method = "POST";
             request.Headers["Authorization"] = m_Authorization;
-            System.IO.Stream stream = request.GetRequestStream();
-            stream.Write(buf, 0, buf.Length);
-            stream.Close();
 
             try
             {
+                System.IO.Stream stream = request.GetRequestStream();
+                stream.Write(buf, 0, buf.Length);
+                stream.Close();
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 string ResponseText;
                 if (GetResponseText(response, out ResponseText))
