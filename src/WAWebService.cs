@@ -111,8 +111,7 @@ namespace WAWebServiceInterface
                 string ResponseText;
                 if (GetResponseText (response,out ResponseText))
                 {
-                    WAGetTagListResponseObj ret = JsonConvert.DeserializeObject<WAGetTagListResponseObj>(ResponseText);
-                    return ret;
+                    return JsonConvert.DeserializeObject<WAGetTagListResponseObj>(ResponseText);
                 }
                 m_ErrMsg = ResponseText;
             }
@@ -167,8 +166,7 @@ namespace WAWebServiceInterface
                 string ResponseText;
                 if (GetResponseText(response, out ResponseText))
                 {
-                    WAGetValResponseObj ret = JsonConvert.DeserializeObject<WAGetValResponseObj>(ResponseText);
-                    return ret;
+                    return JsonConvert.DeserializeObject<WAGetValResponseObj>(ResponseText);
                 }
                 m_ErrMsg = ResponseText;
             }
